@@ -231,7 +231,7 @@ namespace CymeVan
                         foreach (var file in files) File.Delete(file);
                         var directories = Directory.GetDirectories(directoryPath);
                         foreach (var directory in directories) DirectoryDelete(
-                            directory, counter);
+                            directory, 0);
                     }
                     catch
                     {
@@ -261,7 +261,7 @@ namespace CymeVan
                     DirectoryInfo[] directories = directoryInfo.GetDirectories();
                     foreach (DirectoryInfo directory in directories)
                         DirectoryCopy(directory.FullName,
-                            Path.Combine(destDirectory, directory.Name), counter);
+                            Path.Combine(destDirectory, directory.Name), 0);
                 }
                 catch
                 {
