@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using System.ComponentModel;
+using System.Configuration;
 using System.IO.Compression;
 using System.Linq;
 using MessageBox = System.Windows.MessageBox;
@@ -112,7 +113,7 @@ namespace CymeVan
 
         private TcpClient ConnectToServer()
         {
-            string ip = "203.0.113.10";
+            string ip = ConfigurationManager.AppSettings["UpdateServerAddress"];
             int port = 7615;
             TcpClient tcpClient = new TcpClient();
             tcpClient.ReceiveTimeout = 3000;
