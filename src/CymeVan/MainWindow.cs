@@ -56,6 +56,7 @@ namespace CymeVan
             string zipPath = folderPath + "\\UpdateFile.zip";
             e.Result = folderPath;
             TcpClient tcpClient = null;
+            bool unpacking = false;
 
             try
             {
@@ -97,6 +98,7 @@ namespace CymeVan
                             {
                                 SaveFile(tcpClient, networkStream,
                                     zipPath, fileSize, bgw);
+                                unpacking = true;
                                 UnpackAndCopyFiles(zipPath, folderPath);
                             }
                         }
@@ -106,6 +108,8 @@ namespace CymeVan
             catch
             {
                 if (tcpClient != null) tcpClient.Close();
+                // An update that was not unpacked whole is fetched again.
+                if (unpacking) File.Delete(zipPath);
                 CheckForUpdate(e, connectCounter);
             }
             if (tcpClient != null) tcpClient.Close();
