@@ -75,16 +75,16 @@ namespace CymeVan
 
                 if (networkStream.DataAvailable && networkStream.CanRead)
                 {
-                    var myReadBuffer1 = new byte[1024];
-                    int numberOfBytesRead1 = networkStream.Read(myReadBuffer1, 
-                        0, myReadBuffer1.Length);
-                    string response1 = Encoding.ASCII.GetString(
-                        myReadBuffer1, 0, numberOfBytesRead1);
+                    var readBuffer = new byte[1024];
+                    int numberOfBytesRead = networkStream.Read(readBuffer, 
+                        0, readBuffer.Length);
+                    string response = Encoding.ASCII.GetString(
+                        readBuffer, 0, numberOfBytesRead);
 
-                    if (response1 != "" && response1 != "NoFile,")
+                    if (response != "" && response != "NoFile,")
                     {
                         int fileSize = 0;
-                        fileSize = Convert.ToInt32(response1);
+                        fileSize = Convert.ToInt32(response);
 
                         if (File.Exists(zipPath) == false || 
                             new FileInfo(zipPath).Length != fileSize)
@@ -161,13 +161,13 @@ namespace CymeVan
                 while (numberOfBytesRead < fileSize &&
                     networkStream.CanRead)
                 {
-                    var data = networkStream.Read(streamData, 0, streamData.Length);
-                    if (data == 0)
+                    var bytesRead = networkStream.Read(streamData, 0, streamData.Length);
+                    if (bytesRead == 0)
                     {
                         break;
                     }
-                    numberOfBytesRead += data;
-                    fileStream.Write(streamData, 0, data);
+                    numberOfBytesRead += bytesRead;
+                    fileStream.Write(streamData, 0, bytesRead);
                     bgw.ReportProgress((int)(((double)numberOfBytesRead / fileSize) * 100));
                 }
             }
@@ -201,10 +201,10 @@ namespace CymeVan
 
             // Copy directories
             string[] directories = Directory.GetDirectories(extractPath);
-            foreach (var postoji in directories)
+            foreach (var directory in directories)
             {
                 // Delete directory
-                string folderName = postoji.Split('\\').Last();
+                string folderName = directory.Split('\\').Last();
                 string pathTo = Path.Combine(appPath, folderName);
                 if (Directory.Exists(pathTo))
                 {
@@ -213,7 +213,7 @@ namespace CymeVan
                 }
 
                 // Copy all files
-                DirectoryCopy(postoji, pathTo, 0);
+                DirectoryCopy(directory, pathTo, 0);
             }
 
             if (Directory.Exists(extractPath))
