@@ -83,8 +83,7 @@ namespace CymeVan
 
                     if (response != "" && response != "NoFile,")
                     {
-                        int fileSize = 0;
-                        fileSize = Convert.ToInt32(response);
+                        int fileSize = Convert.ToInt32(response);
 
                         if (File.Exists(zipPath) == false || 
                             new FileInfo(zipPath).Length != fileSize)
