@@ -9,7 +9,6 @@ using System.ComponentModel;
 using System.Configuration;
 using System.IO.Compression;
 using System.Linq;
-using MessageBox = System.Windows.MessageBox;
 
 namespace CymeVan
 {
